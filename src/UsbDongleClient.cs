@@ -1,0 +1,4 @@
+namespace BribeRex;
+
+public enum SessionState { Getrennt, Verbinde, Verbunden, Unterbrochen, Beendet }
+public enum Quality { Unbekannt, SehrGut, Gut, Maessig, Schlecht }
