@@ -44,7 +44,7 @@ public sealed class TunnelForwarder : IDisposable
         while (!ct.IsCancellationRequested)
         {
             TcpClient local;
-            try { local = await listener.AcceptTcpClientAsync(ct); }
+            try { local = await listener.AcceptTcpClientAsync(); }
             catch { break; }
             _ = Handle(local, ct);
         }
@@ -99,15 +99,11 @@ public sealed class TunnelForwarder : IDisposable
             await remote.ConnectAsync(hub.Host, hub.Port, to.Token);
         }
         remote.NoDelay = true;
-        var ssl = new SslStream(remote.GetStream(), false);
-        await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-        {
-            TargetHost = "dongle-hub",
-            RemoteCertificateValidationCallback = (_, cert, _, _) =>
+        var ssl = new SslStream(remote.GetStream(), false, (_, cert, _, _) =>
                 cert is not null && string.Equals(
-                    cert.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256),
-                    hub.CertSha256, StringComparison.OrdinalIgnoreCase),
-        }, ct);
+                    Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(cert.GetRawCertData())),   // Mono: kein GetCertHash(SHA256)
+                    hub.CertSha256, StringComparison.OrdinalIgnoreCase));
+        await ssl.AuthenticateAsClientAsync("dongle-hub");
 
         // Anmeldezeile: Token und Protokollversion, optional mit Modus.
         var req = mode is null

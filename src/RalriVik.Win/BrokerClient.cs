@@ -38,7 +38,7 @@ public sealed class BrokerClient
     private async Task<T?> Post<T>(string path, object body, CancellationToken ct)
         => JsonSerializer.Deserialize<T>((await PostRaw(path, body, ct)).Body, Json);
 
-    public async Task<ActivateResult> Activate(string code, CancellationToken ct,
+    public async Task<ActivateResult> Activate(string code, CancellationToken ct = default,
         string? handy = null, string? challengeId = null, string? smsCode = null, bool neuBinden = false)
     {
         var body = new Dictionary<string, string>

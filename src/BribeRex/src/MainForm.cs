@@ -73,6 +73,7 @@ public sealed class MainForm : Form
         Controls.Add(BuildHeader());
         BuildCodePanel();
         BuildSessionPanel();
+        _codeBox.Text = CodeStore.Load() ?? "";   // gemerkter Code: Shown verbindet damit automatisch
 
         _tray = new NotifyIcon { Icon = Icon, Text = "exocad Demo Dongle", Visible = true };
         var menu = new ContextMenuStrip();
@@ -96,6 +97,11 @@ public sealed class MainForm : Form
             else
                 await ConnectAsync(auto: true);
         };
+        if (_startHidden)
+        {
+            Opacity = 0;                                  // Autostart: nur das Tray-Symbol
+            Shown += (_, _) => { Hide(); Opacity = 1; };
+        }
     }
 
     Control BuildHeader()
@@ -413,10 +419,10 @@ public sealed class MainForm : Form
         {
             var r = _step switch
             {
-                Step.Handy => await _session.Broker.Activate(code, phone: _handy = extra),
+                Step.Handy => await _session.Broker.Activate(code, handy: _handy = extra),
                 Step.Sms => await _session.Broker.Activate(code, challengeId: _challengeId,
-                                pin: new string(extra.Where(char.IsDigit).ToArray())),
-                _ => await _session.Broker.Activate(code, explicitAttempt: !auto)
+                                smsCode: new string(extra.Where(char.IsDigit).ToArray())),
+                _ => await _session.Broker.Activate(code, neuBinden: !auto)
             };
             if (r.Sms != null)
             {
