@@ -56,9 +56,27 @@ public sealed class SessionTests(StubFixture stub)
     {
         var first = await Connect(Config(), "DEMO-2026-0003");
         await first.StopAsync(release: true);
+        var released = await Assert.ThrowsAsync<BrokerException>(() => first.Broker.Status(first.Info!.Token, default));
+        Assert.Equal("freigegeben", released.Code);
         var next = await Connect(Config(), "DEMO-2026-0003");
         Assert.Equal(SessionState.Verbunden, next.State);
         await next.StopAsync(release: true);
+    }
+
+    [Fact]
+    public async Task ReleasedAtTheBrokerRenewsButMovedToAnotherPcEnds()
+    {
+        var s = await Connect(Config(), "DEMO-2026-0007");
+        var old = s.Info!.Token;
+        await s.Broker.End(old);                                 // Sitzung beim Broker freigegeben: neue Anmeldung
+        StubFixture.WaitFor(() => s.State == SessionState.Verbunden && s.Info!.Token != old, 15);
+
+        using var http = new HttpClient();                       // ein anderer PC holt den Code
+        var move = await http.PostAsync(stub.Url + "/api/activate", new StringContent(
+            """{"code": "DEMO-2026-0007", "machine_id": "anderer-pc", "neu_binden": "1"}""", System.Text.Encoding.UTF8, "application/json"));
+        move.EnsureSuccessStatusCode();
+        StubFixture.WaitFor(() => s.State == SessionState.Beendet, 15);
+        Assert.EndsWith(T.S("relogin"), s.StatusText);
     }
 
     [Fact]
