@@ -164,7 +164,11 @@ async Task Serve(HttpListenerContext ctx)
 
 (int, object) End(string token)
 {
-    if (sessions.Remove(token, out var s)) s.Holder?.Dispose();   // Dongle sofort frei
+    if (sessions.Remove(token, out var s) && s.Holder is { } held)
+    {
+        held.Dispose();                                     // Dongle sofort frei
+        if (holders.GetValueOrDefault(s.Code.Busid) == held) holders.Remove(s.Code.Busid);
+    }
     return (200, new { ok = true });
 }
 
