@@ -70,28 +70,26 @@ async Task Serve(HttpListenerContext ctx)
                 "/api/status" => Status(Field("token") ?? "", de, body),
                 "/api/end" => End(Field("token") ?? ""),
                 "/stub/cut" => Cut(),
-                _ => Error(404, "http", "Not found", "Not found"),
+                _ => Error(de, 404, "http", "Not found", "Not found"),
             };
         }
     }
-    catch (Exception ex) { (status, answer) = Error(400, "anfrage", "Ungültige Anfrage: " + ex.Message, "Bad request: " + ex.Message); }
+    catch (Exception ex) { (status, answer) = Error(de, 400, "anfrage", "Ungültige Anfrage: " + ex.Message, "Bad request: " + ex.Message); }
     ctx.Response.StatusCode = status;
     ctx.Response.ContentType = "application/json";
     var bytes = JsonSerializer.SerializeToUtf8Bytes(answer, json);
     await ctx.Response.OutputStream.WriteAsync(bytes);
     ctx.Response.Close();
 
-    (int, object) Error(int code, string error, string deText, string enText) => (code, new { error, message = de ? deText : enText });
 }
 
 (int, object) Activate(Func<string, string?> f, bool de)
 {
-    (int, object) Error(int code, string error, string deText, string enText) => (code, new { error, message = de ? deText : enText });
     var code = codes.FirstOrDefault(c => Norm(c.Code) == Norm(f("code") ?? ""));
-    if (code is null) return Error(404, "unbekannt", "Dieser Demo-Code ist nicht bekannt.", "This demo code is not known.");
+    if (code is null) return Error(de, 404, "unbekannt", "Dieser Demo-Code ist nicht bekannt.", "This demo code is not known.");
     var now = DateTimeOffset.UtcNow;
     if (now >= (code.FirstUse ?? now).AddSeconds(code.TrialSeconds))
-        return Error(403, "abgelaufen", "Der Testzeitraum dieses Codes ist abgelaufen.", "The trial period of this code has expired.");
+        return Error(de, 403, "abgelaufen", "Der Testzeitraum dieses Codes ist abgelaufen.", "The trial period of this code has expired.");
     var machine = f("machine_id") ?? "";
     string? newKey = null;
     if (code.Sms && !(f("device_key") is { } dk && code.DeviceKeys.GetValueOrDefault(machine) == dk))
@@ -99,14 +97,14 @@ async Task Serve(HttpListenerContext ctx)
         if (f("challenge_id") is { } id)
         {
             if (!challenges.TryGetValue(id, out var ch) || ch.Code != code || ch.Machine != machine)
-                return Error(404, "sms_unbekannt", "Diese SMS-Prüfung ist nicht bekannt. Bitte neu anfordern.", "This SMS check is not known. Please request a new one.");
+                return Error(de, 404, "sms_unbekannt", "Diese SMS-Prüfung ist nicht bekannt. Bitte neu anfordern.", "This SMS check is not known. Please request a new one.");
             if (now > ch.Until)
             {
                 challenges.Remove(id);
-                return Error(410, "sms_abgelaufen", "Der SMS-Code ist abgelaufen. Bitte neu anfordern.", "The SMS code has expired. Please request a new one.");
+                return Error(de, 410, "sms_abgelaufen", "Der SMS-Code ist abgelaufen. Bitte neu anfordern.", "The SMS code has expired. Please request a new one.");
             }
             if (f("sms_code") != ch.Pin)
-                return Error(400, "sms_falsch", "Der SMS-Code stimmt nicht.", "The SMS code is wrong.");
+                return Error(de, 400, "sms_falsch", "Der SMS-Code stimmt nicht.", "The SMS code is wrong.");
             challenges.Remove(id);
             code.DeviceKeys[machine] = newKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         }
@@ -120,13 +118,13 @@ async Task Serve(HttpListenerContext ctx)
             return (202, new { challenge_id = cid, handy_masked = masked,
                 message = de ? $"Wir haben einen Code an {masked} geschickt." : $"We sent a code to {masked}." });
         }
-        else return Error(400, "handy_noetig", "Bitte bestätigen Sie Ihre Handynummer.", "Please confirm your mobile number.");
+        else return Error(de, 400, "handy_noetig", "Bitte bestätigen Sie Ihre Handynummer.", "Please confirm your mobile number.");
     }
     if (code.Machine is { } bound && bound != machine)
     {
         // Ein PC je Code: umziehen nur ausdrücklich (oder nach bestandener SMS-Prüfung)
         if (f("neu_binden") != "1" && newKey is null)
-            return Error(409, "neu_binden", "Dieser Code ist auf einem anderen PC verbunden. Erneut auf Verbinden klicken, um ihn auf diesen PC zu holen.",
+            return Error(de, 409, "neu_binden", "Dieser Code ist auf einem anderen PC verbunden. Erneut auf Verbinden klicken, um ihn auf diesen PC zu holen.",
                 "This code is connected on another PC. Click Connect again to move it to this PC.");
         foreach (var s in sessions.Values.Where(s => s.Code == code)) s.Moved = true;
     }
@@ -138,7 +136,7 @@ async Task Serve(HttpListenerContext ctx)
     return (200, new
     {
         token, session_id = Guid.NewGuid().ToString("N"), busid = code.Busid, dongle = code.Dongle,
-        expires_at = code.FirstUse.Value.AddSeconds(code.TrialSeconds).ToUnixTimeSeconds(),
+        expires_at = code.Ends!.Value.ToUnixTimeSeconds(),
         server_time = now.ToUnixTimeSeconds(), heartbeat_s = heartbeat,
         hub = new { host = "127.0.0.1", port = port + 1, cert_sha256 = certSha }, device_key = newKey,
     });
@@ -147,15 +145,15 @@ async Task Serve(HttpListenerContext ctx)
 (int, object) Status(string token, bool de, JsonObject body)
 {
     if (!sessions.TryGetValue(token, out var s))
-        return (410, new { error = "freigegeben", message = de ? "Die Sitzung wurde freigegeben." : "The session was released." });
+        return Error(de, 410, "freigegeben", "Die Sitzung wurde freigegeben.", "The session was released.");
     if (s.Moved)
-        return (409, new { error = "neu_binden", message = de ? "Der Code wurde auf einen anderen PC geholt." : "The code was moved to another PC." });
+        return Error(de, 409, "neu_binden", "Der Code wurde auf einen anderen PC geholt.", "The code was moved to another PC.");
     var now = DateTimeOffset.UtcNow;
-    var end = s.Code.FirstUse!.Value.AddSeconds(s.Code.TrialSeconds);
+    var end = s.Code.Ends!.Value;
     if (now >= end)
     {
         End(token);
-        return (403, new { error = "abgelaufen", message = de ? "Der Testzeitraum ist abgelaufen." : "The trial period has expired." });
+        return Error(de, 403, "abgelaufen", "Der Testzeitraum ist abgelaufen.", "The trial period has expired.");
     }
     if (body["latenz_ms"] is { } ms)
         Console.WriteLine($"Status {s.Code.Code}: {ms} ms, max {body["latenz_max_ms"]}, Verlust {body["verlust_pct"]} %, WLAN {body["wlan"]}");
@@ -191,7 +189,7 @@ async Task HubConnection(TcpClient tcp)
         Session? s;
         lock (gate)
             s = sessions.GetValueOrDefault(login["token"]?.ToString() ?? "") is { Moved: false } live
-                && DateTimeOffset.UtcNow < live.Code.FirstUse!.Value.AddSeconds(live.Code.TrialSeconds) ? live : null;
+                && DateTimeOffset.UtcNow < live.Code.Ends ? live : null;
         if (s is null)
         {
             await ssl.WriteAsync(Encoding.UTF8.GetBytes("{\"ok\": false, \"message\": \"Anmeldung am Hub abgelehnt (Token ungültig).\"}\n"));
@@ -239,6 +237,10 @@ async Task HubConnection(TcpClient tcp)
     }
 }
 
+// Fehlerantwort {error, message} in der Sprache der Anfrage
+static (int, object) Error(bool de, int status, string error, string deText, string enText)
+    => (status, new { error, message = de ? deText : enText });
+
 static async Task<string> ReadLine(Stream s)
 {
     var buf = new List<byte>();
@@ -277,6 +279,7 @@ sealed class DemoCode
     public long TrialSeconds { get; set; }
     public bool Sms { get; set; }
     public DateTimeOffset? FirstUse;                          // der Testzeitraum läuft ab der ersten Aktivierung
+    public DateTimeOffset? Ends => FirstUse?.AddSeconds(TrialSeconds);
     public string? Machine;                                   // ein PC je Code
     public readonly Dictionary<string, string> DeviceKeys = [];
 }
