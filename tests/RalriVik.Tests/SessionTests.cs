@@ -37,6 +37,37 @@ public sealed class SessionTests(StubFixture stub)
     }
 
     [Fact]
+    public void EnterPressedTwiceInTheWindowActivatesOnce()
+    {
+        int Activations() => stub.Lines.Count(l => l.StartsWith("Aktiviert: DEMO-2026-0003 "));
+        int before = Activations();
+        Exception? error = null;
+        var ui = new Thread(() =>
+        {
+            var form = new MainForm(Config());
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            form.Shown += async (_, _) =>
+            {
+                try
+                {
+                    ((TextBox)typeof(MainForm).GetField("_codeBox", flags)!.GetValue(form)!).Text = "DEMO-2026-0003";
+                    Task Enter() => (Task)typeof(MainForm).GetMethod("ConnectAsync", flags)!.Invoke(form, [false])!;
+                    await Task.WhenAll(Enter(), Enter());
+                    await ((SessionManager)typeof(MainForm).GetField("_session", flags)!.GetValue(form)!).StopAsync(release: true);
+                }
+                catch (Exception ex) { error = ex; }
+                form.Close();
+            };
+            Application.Run(form);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+        Assert.Null(error);
+        Assert.Equal(before + 1, Activations());
+    }
+
+    [Fact]
     public async Task SecondSessionTakesOverWhenTheFirstReleases()
     {
         var first = await Connect(Config(), "DEMO-2026-0004");

@@ -393,6 +393,7 @@ public sealed class MainForm : Form
 
     async Task ConnectAsync(bool auto = false)
     {
+        if (!_connectBtn.Enabled) return;   // eine Anmeldung läuft noch (z. B. Enter zweimal gedrückt)
         var code = _codeBox.Text.Trim();
         if (code.Count(char.IsLetterOrDigit) < 12)
         {
@@ -467,6 +468,7 @@ public sealed class MainForm : Form
 
     async Task ResendSmsAsync()
     {
+        if (!_connectBtn.Enabled) return;
         SetStep(_handy == null ? Step.Code : Step.Handy);
         await ConnectAsync();
     }
