@@ -193,7 +193,7 @@ public static class Autostart
                 var exe = Environment.ProcessPath;
                 if (exe != null) k.SetValue(Name, "\"" + exe + "\" --autostart");
             }
-            else if (!on) k.DeleteValue(Name, throwOnMissingValue: false);
+            else k.DeleteValue(Name, throwOnMissingValue: false);
         }
         catch (Exception e) { Log.Write("Autostart: " + e.Message); }
     }
