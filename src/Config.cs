@@ -17,7 +17,7 @@ public sealed class AppConfig
 
     public int LocalPort { get; set; } = 3240;                 // Zielport des lokalen Tunnels
 
-    public string UsbipPath { get; set; } = "";                // leer = aus PATH
+    public string UsbipPath { get; set; } = "";                // leer = usbip\usbip.exe neben der EXE oder in Programme\USBip
     public string AttachArgs { get; set; } = "attach -r 127.0.0.1 -b {busid}";
     public string DetachArgs { get; set; } = "detach --all";
 
@@ -138,7 +138,7 @@ public static class CodeStore
 /// <summary>
 /// Am Computer haftender Status-Key pro Code (verschlüsselt auf der Platte).
 /// Liegt er vor, fordert die Anmeldung keinen SMS-Code – auch nach Neustart nicht.
-/// Notfall: ...\DentooDemoDongle\geraet-*.dat löschen.
+/// Notfall: %APPDATA%\RalriVik\geraet-*.dat löschen.
 /// </summary>
 public static class DeviceKeyStore
 {
