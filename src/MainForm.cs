@@ -489,10 +489,11 @@ public sealed class MainForm : Form
         var state = _session.State;
         bool session = state is SessionState.Verbunden or SessionState.Unterbrochen
                        or SessionState.Uebernimmt;
-        _sessionPanel.Visible = session && _session.Info != null;
-        _codePanel.Visible = !_sessionPanel.Visible;
+        bool sessionView = session && _session.Info != null;   // Visible liest bei verstecktem Fenster false
+        _sessionPanel.Visible = sessionView;
+        _codePanel.Visible = !sessionView;
 
-        if (_sessionPanel.Visible)
+        if (sessionView)
         {
             _dongleLbl.Text = _session.Info!.Dongle;
             _stateLbl.Text = _session.StatusText;
@@ -533,7 +534,8 @@ public sealed class MainForm : Form
 
     void UpdateExpiry()
     {
-        if (!_sessionPanel.Visible || _session.ExpiresLocal is not { } expires || _session.Info == null) return;
+        if (_session.State is not (SessionState.Verbunden or SessionState.Unterbrochen or SessionState.Uebernimmt)
+            || _session.ExpiresLocal is not { } expires || _session.Info == null) return;
         var rest = expires - DateTime.Now;
         if (rest < TimeSpan.Zero) rest = TimeSpan.Zero;
         var restText = rest.TotalDays >= 1

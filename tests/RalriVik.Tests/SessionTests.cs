@@ -36,35 +36,78 @@ public sealed class SessionTests(StubFixture stub)
         Assert.Equal(SessionState.Getrennt, s.State);
     }
 
+    private const System.Reflection.BindingFlags Inner =
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+
+    private static object Field(MainForm form, string name) => typeof(MainForm).GetField(name, Inner)!.GetValue(form)!;
+
+    /// <summary>Ein STA-Thread für alle Fenster: Mono bindet den WindowsFormsSynchronizationContext an den ersten UI-Thread.</summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = StartUi();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var ui = new Thread(() => { foreach (var run in queue.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        return queue;
+    }
+
+    /// <summary>Führt das Fenster wie Program.Main mit Application.Run aus; <paramref name="shown"/> läuft nach Shown.</summary>
+    private static void RunForm(Func<MainForm> create, Func<MainForm, SessionManager, Task> shown)
+    {
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        Ui.Add(() =>
+        {
+            try
+            {
+                var form = create();
+                form.Shown += async (_, _) =>
+                {
+                    try { await shown(form, (SessionManager)Field(form, "_session")); }
+                    catch (Exception ex) { error = ex; }
+                    form.Close();
+                };
+                Application.Run(form);
+            }
+            catch (Exception ex) { error = ex; }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        Assert.Null(error);
+    }
+
     [Fact]
     public void EnterPressedTwiceInTheWindowActivatesOnce()
     {
         int Activations() => stub.Lines.Count(l => l.StartsWith("Aktiviert: DEMO-2026-0003 "));
         int before = Activations();
-        Exception? error = null;
-        var ui = new Thread(() =>
+        RunForm(() => new MainForm(Config()), async (form, session) =>
         {
-            var form = new MainForm(Config());
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            form.Shown += async (_, _) =>
-            {
-                try
-                {
-                    ((TextBox)typeof(MainForm).GetField("_codeBox", flags)!.GetValue(form)!).Text = "DEMO-2026-0003";
-                    Task Enter() => (Task)typeof(MainForm).GetMethod("ConnectAsync", flags)!.Invoke(form, [false])!;
-                    await Task.WhenAll(Enter(), Enter());
-                    await ((SessionManager)typeof(MainForm).GetField("_session", flags)!.GetValue(form)!).StopAsync(release: true);
-                }
-                catch (Exception ex) { error = ex; }
-                form.Close();
-            };
-            Application.Run(form);
+            ((TextBox)Field(form, "_codeBox")).Text = "DEMO-2026-0003";
+            Task Enter() => (Task)typeof(MainForm).GetMethod("ConnectAsync", Inner)!.Invoke(form, [false])!;
+            await Task.WhenAll(Enter(), Enter());
+            await session.StopAsync(release: true);
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ui.Join();
-        Assert.Null(error);
         Assert.Equal(before + 1, Activations());
+    }
+
+    [Fact]
+    public void StartedHiddenTheWindowShowsTheSessionItConnected()
+    {
+        CodeStore.Save("DEMO-2026-0003");           // gemerkter Code: --autostart verbindet im Tray
+        string? shownState = null, status = null;
+        RunForm(() => new MainForm(Config(), startHidden: true), async (form, session) =>
+        {
+            for (int i = 0; i < 100 && session.State != SessionState.Verbunden; i++) await Task.Delay(100);
+            form.Show();
+            (shownState, status) = (((Label)Field(form, "_stateLbl")).Text, session.StatusText);
+            await session.StopAsync(release: true);
+        });
+        CodeStore.Clear();
+        Assert.Equal(T.S("st_connected"), status);
+        Assert.Equal(status, shownState);
     }
 
     [Fact]
